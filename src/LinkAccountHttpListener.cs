@@ -60,7 +60,8 @@ namespace usb_desk_check_in_cs
             var output = response.OutputStream;
             output.Write(bytes, 0, bytes.Length);
             output.Close();
-            setStatusCode(response, 200);
+            // The status stays at its default of 200: it cannot be set once the body is sent.
+            response.Close();
 
             return new LinkAccountResult(true, new LinkedAccount(linkUserId, linkDisplayName));
         }

@@ -130,7 +130,7 @@ namespace usb_desk_check_in_cs
             {
                 string svcCredentials =
                     Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1")
-                        .GetBytes("YOUR_USERNAME" + ":" + "YOUR_PASSWORD"));
+                        .GetBytes(ProgramConfig.BASIC_AUTH_USER + ":" + ProgramConfig.BASIC_AUTH_PASS));
                 request.Headers.Add("Authorization", "Basic " + svcCredentials);
             }
         }

@@ -43,9 +43,11 @@ namespace usb_desk_check_in_cs
                 LOG.Info("Got already claimed message: " + i18nMessage);
 
                 // The handler is called from a non-UI thread; Invoke moves dialog creation onto
-                // the tray form's UI thread.
+                // the tray form's UI thread. The first check-in can answer before Main has set the
+                // view and Application.Run has created its handle, so the thread waits for both.
                 new Thread(() =>
                 {
+                    while (view == null || !view.IsHandleCreated) Thread.Sleep(100);
                     String message = String.IsNullOrEmpty(i18nMessage) ? "This desk is booked by someone else. Please select another desk." : i18nMessage;
                     view.Invoke(new System.Windows.Forms.MethodInvoker(() => {
 

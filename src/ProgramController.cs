@@ -123,7 +123,11 @@ namespace usb_desk_check_in_cs
             var task = listener.Start();
             string linkAccountUri = ProgramConfig.SERVER_CONNECTION_URL + ProgramConfig.LINK_ACCOUNT_PATH + "?desktopUrl=" + listener.getListenUrl();
             LOG.Info("Opening browser with URI: " + linkAccountUri);
-            System.Diagnostics.Process.Start(linkAccountUri);
+            // Mono's shell execute does not hand a URL on to xdg-open, so there it is started by name.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                System.Diagnostics.Process.Start("xdg-open", linkAccountUri);
+            else
+                System.Diagnostics.Process.Start(linkAccountUri);
             return task;
         }
 
