@@ -40,10 +40,9 @@ namespace usb_desk_check_in_cs
             {
                 form.Show();
                 button(form, "linkBtn").PerformClick();
-                waitFor(() => controller.getLinkedAccount() != null);
+                waitFor(() => button(form, "unLinkBtn").Visible);
                 Assert.Equal("Ann (user-1)", controller.getLinkedAccount().ToDisplay());
                 Assert.Equal("Connected" + "Ann (user-1)", field<Label>(form, "linkedAccountLbl").Text);
-                Assert.True(button(form, "unLinkBtn").Visible);
             }
             WindowsFormsSynchronizationContext.AutoInstall = true;
             Assert.Equal("user-1", new LinkedAccountStorage().getLinkedAccount().userId);
@@ -97,6 +96,8 @@ namespace usb_desk_check_in_cs
         [Fact]
         public void linkListenerAnswers400WithoutUserId()
         {
+            // The listener's continuation must not wait for a UI thread while this one blocks on its result.
+            SynchronizationContext.SetSynchronizationContext(null);
             var listener = new LinkAccountHttpListener();
             var result = listener.Start();
             var error = Assert.Throws<WebException>(() => WebRequest.Create(listener.getListenUrl() + "?displayName=Ann").GetResponse());
