@@ -110,7 +110,6 @@ namespace usb_desk_check_in_cs
                 Assert.Matches(@"^Last sync:\d{4}-\d\d-\d\d \d\d:\d\d:\d\d$", items[1].Text);
                 Assert.Equal(8, items.Count);
             }
-            plug();
             server.stop();
         }
     }

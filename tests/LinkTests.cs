@@ -28,7 +28,6 @@ namespace usb_desk_check_in_cs
             string signInUrl, url;
             var signIn = startServer(out signInUrl, port: new Uri(ProgramConfig.SERVER_CONNECTION_URL).Port);
             var server = startServer(out url);
-            plug();
             var controller = new ProgramController(new MeltadexServerConnection(url), new CountingCallback());
             // xdg-open hands the page to $BROWSER; curl signs in as the form would and follows the redirect back.
             Environment.SetEnvironmentVariable("BROWSER", "curl -sL -o /dev/null %s&userId=user-1&displayName=Ann");
@@ -50,7 +49,6 @@ namespace usb_desk_check_in_cs
             waitFor(() => controller.getDeskName() != null);
             Assert.Equal("user-1", claimedBy(url, "SERIAL1"));
             controller.clearLinkedAccount();
-            plug();
             signIn.stop();
             server.stop();
         }
@@ -60,7 +58,6 @@ namespace usb_desk_check_in_cs
         {
             string url;
             var server = startServer(out url);
-            plug();
             new LinkedAccountStorage().storeLinkedAccount(new LinkAccountHttpListener.LinkedAccount("user-2", "Bo"));
             var controller = new ProgramController(new MeltadexServerConnection(url), new CountingCallback());
             Assert.Equal("user-2", controller.getLinkedAccount().userId);
@@ -76,7 +73,6 @@ namespace usb_desk_check_in_cs
             plug(DONGLE_1);
             waitFor(() => controller.getDeskName() != null);
             Assert.Equal(controller.getLoggedInUser(), claimedBy(url, "SERIAL1"));
-            plug();
             server.stop();
         }
 
