@@ -102,7 +102,7 @@ namespace usb_desk_check_in_cs
                     Thread.Sleep(60 * 1000);
                 }
                 
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
         
         private static bool isTimeForPopup(long currentMinute, long latestPopupMinute)

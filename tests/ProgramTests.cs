@@ -116,7 +116,7 @@ namespace usb_desk_check_in_cs
             program.view.BeginInvoke(new MethodInvoker(() => call(program.view, "OnAbout", null, EventArgs.Empty)));
             Form about = openForm("MessageBoxForm");
             Assert.Equal("About", about.Text);
-            Assert.StartsWith("usb-desk-check-in-cs,Version: 1.0.0.0", field<string>(about, "msgbox_text"));
+            Assert.Equal("usb-desk-check-in-cs,Version: 1.0.0.0\n1.0.0.0", field<string>(about, "msgbox_text"));
             close(about);
         }
 
