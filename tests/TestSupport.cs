@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -38,10 +36,7 @@ namespace usb_desk_check_in_cs
         {
             if (port == 0)
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
+                port = (int)call(new LinkAccountHttpListener(), "getRandomUnusedPort");
             }
             var server = new BookingServer.BookingServer(Path.Combine(dataFolder, "desks.txt"), port, basicAuth);
             new Thread(server.serve) { IsBackground = true }.Start();
