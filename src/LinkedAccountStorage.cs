@@ -25,8 +25,8 @@ namespace usb_desk_check_in_cs
                 }
 
                 string userId = lineParts[0];
-                string displayName = lineParts[1];
-                string hash = lineParts[2];
+                string displayName = String.Join(",", lineParts, 1, lineParts.Length - 2);
+                string hash = lineParts[lineParts.Length - 1];
 
                 var linkedAccount = new LinkAccountHttpListener.LinkedAccount(userId, displayName);
 

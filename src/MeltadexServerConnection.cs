@@ -101,6 +101,7 @@ namespace usb_desk_check_in_cs
                     // only reachable through e.Response.
                     String responseBody = new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
                     LOG.Warn(responseBody);
+                    e.Response.Close();
                 }
             } catch (UriFormatException ex)
             {
@@ -189,6 +190,7 @@ namespace usb_desk_check_in_cs
                 {
                     String responseBody = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
                     LOG.Warn(responseBody);
+                    ex.Response.Close();
                 }
             }
             catch (UriFormatException ex)

@@ -94,8 +94,11 @@ namespace usb_desk_check_in_cs
         private string lookUpLoggedInUser()
         {
             var wmiQuery = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
-            var managementObject = wmiQuery.Get().Cast<ManagementBaseObject>().First();
+            var results = wmiQuery.Get();
+            var managementObject = results.Cast<ManagementBaseObject>().First();
             string userName = (string)managementObject["UserName"];
+            results.Dispose();
+            wmiQuery.Dispose();
             LOG.Debug("Local user is: " + userName);
 
             if (userName == null)

@@ -16,6 +16,7 @@ namespace usb_desk_check_in_cs
         private readonly int serverUpdateIntervalSec;
 
         private DateTime lastSuccessfulSync;
+        private string lastSyncedDongle;
         private int updateFailCount = 0;
         private bool alreadyClaimedActive = false;
 
@@ -110,12 +111,13 @@ namespace usb_desk_check_in_cs
                     deskStatus.setDeskName(null);
                     LOG.Info("Desk name reset to null.");
                 }
-                else if (deskStatus.getDongle() != null && previousDongle == null)
+                else if (deskStatus.getDongle() != null && !String.Equals(deskStatus.getDongle(), lastSyncedDongle))
                 {
                     var deskName = serverConnection.getDeskNameByDongleId(deskStatus.getDongle());
                     deskStatus.setDeskName(deskName);
                     LOG.Info("Desk name looked up:  " + deskName);
                 }
+                lastSyncedDongle = deskStatus.getDongle();
             }
             else
             {

@@ -115,6 +115,7 @@ namespace usb_desk_check_in_cs
             dongleWarnImgLbl.Height = 32;
             Icon warningIcon = new Icon(SystemIcons.Warning, 32, 32);
             dongleWarnImgLbl.Image = warningIcon.ToBitmap();
+            warningIcon.Dispose();
             dongleWarnImgLbl.BorderStyle = BorderStyle.None;
             dongleWarnImgLbl.Visible = false;
             p.Controls.Add(dongleWarnImgLbl);

@@ -87,12 +87,14 @@ namespace usb_desk_check_in_cs
         {
             SettingsForm settingsForm = new SettingsForm(controller);
             settingsForm.ShowDialog();
+            settingsForm.Dispose();
         }
 
         private void OnLinkAccount(object sender, EventArgs e)
         {
             LinkAccountForm accountForm = new LinkAccountForm(controller);
             accountForm.ShowDialog();
+            accountForm.Dispose();
         }
 
         private void OnAbout(object sender, EventArgs e)

@@ -67,6 +67,7 @@ namespace usb_desk_check_in_cs
 
                         return usbDeviceInfo;
                     }
+                    devices.Dispose();
                 }                
             }
 
@@ -97,6 +98,7 @@ namespace usb_desk_check_in_cs
 
                     return usbDevice;
                 }
+                devices.Dispose();
             }
 
             return null;

@@ -36,14 +36,18 @@ namespace usb_desk_check_in_cs
         [Fact]
         public void checkInLoopClaimsNamesAndReleasesTheDesk()
         {
-            string url;
-            var server = startServer(out url);
+            int port = (int)call(new LinkAccountHttpListener(), "getRandomUnusedPort");
+            string url = "http://localhost:" + port;
             var connection = new CountingConnection(url);
             var deskStatus = new DeskStatus("user", "pc");
             var updates = new ServerUpdates(deskStatus, connection,
                 new DongleReader(new USBDeviceLocator(ProgramConfig.VID, ProgramConfig.PID)), new CountingCallback());
 
+            // The first report fails while the server is down; the next one succeeds and looks up the desk name.
             plug(DONGLE_1);
+            call(updates, "update");
+            Assert.Null(deskStatus.getDeskName());
+            var server = startServer(out url, port: port);
             call(updates, "update");
             Assert.Equal("Desk 1", deskStatus.getDeskName());
             Assert.Equal("user", claimedBy(url, "SERIAL1"));
@@ -51,16 +55,21 @@ namespace usb_desk_check_in_cs
 
             // Within the interval and on the same dongle nothing is sent.
             call(updates, "update");
-            Assert.Equal(1, connection.updates);
+            Assert.Equal(2, connection.updates);
+
+            // Another dongle in its place is reported at once, with its own desk name.
+            plug(DONGLE_2);
+            call(updates, "update");
+            Assert.Equal("Desk 2", deskStatus.getDeskName());
 
             // A removal is reported once; the desk name is reset and the desk is free again.
             plug();
             call(updates, "update");
             call(updates, "update");
-            Assert.Equal(2, connection.updates);
+            Assert.Equal(4, connection.updates);
             Assert.Null(deskStatus.getDeskName());
             Assert.Null(deskStatus.getLastKnownDongle());
-            Assert.Null(claimedBy(url, "SERIAL1"));
+            Assert.Null(claimedBy(url, "SERIAL2"));
             server.stop();
         }
 

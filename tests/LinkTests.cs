@@ -80,8 +80,8 @@ namespace usb_desk_check_in_cs
         public void storedAccountWithAWrongHashIsIgnored()
         {
             var storage = new LinkedAccountStorage();
-            storage.storeLinkedAccount(new LinkAccountHttpListener.LinkedAccount("user-3", "Cy"));
-            Assert.Equal("Cy (user-3)", storage.getLinkedAccount().ToDisplay());
+            storage.storeLinkedAccount(new LinkAccountHttpListener.LinkedAccount("user-3", "Doe, Cy"));
+            Assert.Equal("Doe, Cy (user-3)", storage.getLinkedAccount().ToDisplay());
 
             string file = Path.Combine(dataFolder, "Meltadex", "linked-account.txt");
             File.WriteAllText(file, File.ReadAllText(file).Replace("user-3", "user-4"));
