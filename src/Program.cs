@@ -24,7 +24,7 @@ namespace usb_desk_check_in_cs
 
             ServerUpdates.ServerUpdatesErrorCallback errorCallback = new ServerUpdatesErrorHandler();
 
-            ProgramController controller = new ProgramController(setUpServerConnectionFactory(), errorCallback);
+            ProgramController controller = new ProgramController(setUpServerConnection(), errorCallback);
             
             view = new TrayMenu(controller);
 
@@ -51,11 +51,11 @@ namespace usb_desk_check_in_cs
                     String message = String.IsNullOrEmpty(i18nMessage) ? "This desk is booked by someone else. Please select another desk." : i18nMessage;
                     view.Invoke(new System.Windows.Forms.MethodInvoker(() => {
 
-                        AlreadyClaimedForm alreadyClaimedFormForm = new AlreadyClaimedForm(message);
-                        alreadyClaimedFormForm.TopMost = true;
+                        AlreadyClaimedForm alreadyClaimedForm = new AlreadyClaimedForm(message);
+                        alreadyClaimedForm.TopMost = true;
                         // ShowDialog inside Invoke blocks the UI thread until it closes, and the
                         // helper thread waits there too.
-                        alreadyClaimedFormForm.ShowDialog();
+                        alreadyClaimedForm.ShowDialog();
                     }));                
 
                 }).Start();
@@ -116,7 +116,7 @@ namespace usb_desk_check_in_cs
            return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMinutes;
         }
 
-        private static ServerConnection setUpServerConnectionFactory()
+        private static ServerConnection setUpServerConnection()
         {
             LOG.Info("Using remote server URL: " + ProgramConfig.SERVER_CONNECTION_URL);
             return new MeltadexServerConnection(ProgramConfig.SERVER_CONNECTION_URL);

@@ -17,7 +17,7 @@ namespace usb_desk_check_in_cs
 
         private readonly ServerConnection serverConnection;
         private readonly DongleReader dongleReader;
-        private readonly USBDeviceLocator driveLocator;
+        private readonly USBDeviceLocator deviceLocator;
         private readonly ServerUpdates serverUpdates;
         private readonly DeskStatus deskStatus;
         private readonly LinkedAccountStorage linkedAccountStorage = new LinkedAccountStorage();
@@ -29,8 +29,8 @@ namespace usb_desk_check_in_cs
         {
             this.serverConnection = serverConnection;
 
-            driveLocator = new USBDeviceLocator(ProgramConfig.VID, ProgramConfig.PID);
-            dongleReader = new DongleReader(driveLocator);
+            deviceLocator = new USBDeviceLocator(ProgramConfig.VID, ProgramConfig.PID);
+            dongleReader = new DongleReader(deviceLocator);
 
             loggedInUser = lookUpLoggedInUser();
 
