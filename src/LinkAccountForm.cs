@@ -81,16 +81,16 @@ namespace usb_desk_check_in_cs
             unLinkBtn.Location = linkBtnLocation;
             unLinkBtn.Width = linkedAccountBtnWidth;
             unLinkBtn.Text = Properties.lang.lbl_UnlinkButton;
-            unLinkBtn.Click += OnUnLinkClickAsync;
+            unLinkBtn.Click += OnUnLinkClick;
             unLinkBtn.Visible = (controller.getLinkedAccount() != null);
             panel1.Controls.Add(unLinkBtn);
 
             //--------------------------------------------
-            Button deskNameBtnRef = (controller.getLinkedAccount() == null) ? linkBtn : unLinkBtn;
+            Button linkedAccountBtnRef = (controller.getLinkedAccount() == null) ? linkBtn : unLinkBtn;
 
             // Info
             loggedInUserLbl = new Label();
-            loggedInUserLbl.Location = new Point(deskNameBtnRef.Location.X, (deskNameBtnRef.Location.Y + deskNameBtnRef.Height + 30));
+            loggedInUserLbl.Location = new Point(linkedAccountBtnRef.Location.X, (linkedAccountBtnRef.Location.Y + linkedAccountBtnRef.Height + 30));
             loggedInUserLbl.AutoSize = true;
             loggedInUserLbl.MaximumSize = new Size(400, 0);
             loggedInUserLbl.Font = formFont;
@@ -149,7 +149,7 @@ namespace usb_desk_check_in_cs
             }
         }
 
-        private void OnUnLinkClickAsync(object sender, EventArgs e)
+        private void OnUnLinkClick(object sender, EventArgs e)
         {
             if (MessageBox.Show(Properties.lang.txt_UnlinkPopupHeader, Properties.lang.txt_UnlinkPopupCaption, MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
