@@ -82,7 +82,7 @@ namespace usb_desk_check_in_cs
 
             // When there is no dongle now and none was last known, nothing is sent. A removal
             // still gets one report while lastKnownDongle is set.
-            if (isDongleDettached(deskStatus))
+            if (isDongleDetached(deskStatus))
             {
                 return;
             }
@@ -161,7 +161,7 @@ namespace usb_desk_check_in_cs
             return timeDiff.TotalSeconds > serverUpdateIntervalSec;
         }
 
-        private bool isDongleDettached(DeskStatus deskStatus)
+        private bool isDongleDetached(DeskStatus deskStatus)
         {
             return deskStatus.getDongle() == null && deskStatus.getLastKnownDongle() == null;
         }

@@ -100,17 +100,17 @@ namespace usb_desk_check_in_cs
             dongleIdTxt.Width = 400;
             p.Controls.Add(dongleIdTxt);
 
-            Button scanDongleButon = new Button();
-            scanDongleButon.Location = new Point(10, dongleIdTxt.Top + dongleIdTxt.Height + 10);
-            scanDongleButon.Text = Properties.lang.lbl_ScanDongleButton;
-            scanDongleButon.AutoSize = true;
-            scanDongleButon.Click += OnDongleScanClick;
-            p.Controls.Add(scanDongleButon);
+            Button scanDongleButton = new Button();
+            scanDongleButton.Location = new Point(10, dongleIdTxt.Top + dongleIdTxt.Height + 10);
+            scanDongleButton.Text = Properties.lang.lbl_ScanDongleButton;
+            scanDongleButton.AutoSize = true;
+            scanDongleButton.Click += OnDongleScanClick;
+            p.Controls.Add(scanDongleButton);
 
             dongleWarnImgLbl = new Label();
             // Placed 30 pixels below the scan button's top, so the warning appears under the
             // button.
-            dongleWarnImgLbl.Location = new Point(scanDongleButon.Left, scanDongleButon.Top + 30);
+            dongleWarnImgLbl.Location = new Point(scanDongleButton.Left, scanDongleButton.Top + 30);
             dongleWarnImgLbl.Width = 32;
             dongleWarnImgLbl.Height = 32;
             Icon warningIcon = new Icon(SystemIcons.Warning, 32, 32);

@@ -27,14 +27,14 @@ namespace usb_desk_check_in_cs
 
         private String GetIdentifierPart(String identifier)
         {
-            int vidIndex = DeviceId.IndexOf(identifier, StringComparison.Ordinal);
-            if (vidIndex < 0)
+            int identifierIndex = DeviceId.IndexOf(identifier, StringComparison.Ordinal);
+            if (identifierIndex < 0)
             {
                 return "N/A";
             }
             // Skips the four-character marker and takes the next four characters; this throws if
             // fewer than four remain after it.
-            return DeviceId.Substring(vidIndex + 4).Substring(0, 4);
+            return DeviceId.Substring(identifierIndex + 4).Substring(0, 4);
         }
 
         private String parseSerialNo()
