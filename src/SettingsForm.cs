@@ -96,12 +96,12 @@ namespace usb_desk_check_in_cs
             dongleIdTxt.TabStop = false;
             // The 50 pixel gap leaves space below the URL box; the scan button and warning are
             // then placed relative to this box.
-            dongleIdTxt.Location = new Point(10, serverUrlTxt.Top + serverUrlTxt.Height + 50);
+            dongleIdTxt.Location = new Point(leftMargin, serverUrlTxt.Top + serverUrlTxt.Height + 50);
             dongleIdTxt.Width = 400;
             p.Controls.Add(dongleIdTxt);
 
             Button scanDongleButton = new Button();
-            scanDongleButton.Location = new Point(10, dongleIdTxt.Top + dongleIdTxt.Height + 10);
+            scanDongleButton.Location = new Point(leftMargin, dongleIdTxt.Top + dongleIdTxt.Height + 10);
             scanDongleButton.Text = Properties.lang.lbl_ScanDongleButton;
             scanDongleButton.AutoSize = true;
             scanDongleButton.Click += OnDongleScanClick;
